@@ -15,7 +15,6 @@ using BranoMex.Oxygene.Project;
 using BranoMex.Oxygene.VisualStudio;
 using BranoMex.Oxygene.VisualStudio.Utilities;
 using BranoMex.Oxygene.VisualStudio.Build;
-using BranoMex.Oxygene.VisualStudio.Properties;
 using MSBuildEngine = Microsoft.Build.BuildEngine;
 
 namespace BranoMex.Oxygene.VisualStudio.MSBuild

@@ -12,12 +12,11 @@ using BranoMex.Oxygene.Project;
 using BranoMex.Oxygene.VisualStudio;
 using BranoMex.Oxygene.VisualStudio.Utilities;
 using BranoMex.Oxygene.VisualStudio.Build;
-using BranoMex.Oxygene.VisualStudio.Properties;
 using MSBuildEngine = Microsoft.Build.BuildEngine;
 
 namespace BranoMex.Oxygene.VisualStudio.MSBuild
 {
-    public partial class OxygeneForVisualStudio : CompilerTaskProvider, IVSOxygeneCompiler
+    public partial class OxygeneForVisualStudio : CompilerTaskProvider, IVSOxygeneCompiler, BuildOptions
     {
 
         /// <summary>
@@ -65,6 +64,8 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             t.SetApartmentState(ApartmentState.STA);
             t.CurrentCulture = Thread.CurrentThread.CurrentCulture;
             t.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
+            // Set before the worker starts, so a Stop(1) right after StartBuild waits for it.
+            mInProgress = true;
             t.Start();
         }
 
@@ -75,7 +76,6 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
         private void RunBuild()
         {
             bool Success = false;
-            bool InProgress = true;
 
             try
             {
@@ -94,9 +94,8 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             finally
             {
                 DoBuildEnd(Success);
-                // This sets only the local InProgress, not the mInProgress field that StopBuild
-                // polls.
-                InProgress = false;
+                // StopBuild polls this field; it is cleared only after BuildEnd has been told.
+                mInProgress = false;
             }
         }
 
@@ -168,6 +167,21 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             {
                 obj.EndBuild();
             }
+        }
+
+        void BuildOptions.CreateSourceControlProvider(MSBuildEngine.Project project)
+        {
+            SetTargets(project);
+        }
+
+        void BuildOptions.CreateOxygeneProperties()
+        {
+            GetBuildGlobboalPropertiesFromCore();
+        }
+
+        void BuildOptions.Cleanup()
+        {
+            ResetBuildGlobboalPropertiesFromCore();
         }
 
         /// <summary>

@@ -16,7 +16,6 @@ using Microsoft.Win32;
 using BranoMex.Oxygene.Project;
 using BranoMex.Oxygene.VisualStudio.Build;
 using BranoMex.Oxygene.VisualStudio.Utilities;
-using EventBindingInterop;
 using TextBufferInterop;
 using ProjectModelInterop;
 using Properties = BranoMex.Oxygene.MSBuild.Properties;
@@ -28,6 +27,7 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
   {
     private Microsoft.VisualStudio.OLE.Interop.IServiceProvider fServiceProvider = null;
     private IVsHierarchy fHierarchy = null;
+    private OxygeneProjectInfo fProjectInfo = null;
     public int ShowEventHandler(string fileMoniker, string tagName, string codeBehindFile, string className, string objectTypeName, 
       string eventName, string handlerName)
     {
@@ -352,7 +352,7 @@ public class BuildLogger : Logger
         LogMessage("  {0}", ((ITaskItem)lItem.Value).ItemSpec);
     }
   }
-  protected void WriteLine(string iMessage) 
+  protected virtual void WriteLine(string iMessage) 
   {
   }
   protected void WriteLine(string iMessage, params object[] iArgs) { 
