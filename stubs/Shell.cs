@@ -87,12 +87,12 @@ namespace Stubs
         typeof(IVsOutputWindowPane));
     }
 
-    /// <summary>A build status callback that records BuildBegin and BuildEnd under its name, and vetoes when asked.</summary>
-    public static IVsBuildStatusCallback CreateCallback(string name, bool veto)
+    /// <summary>A build status callback that records "BuildBegin" and "BuildEnd: n" after its prefix, and vetoes when asked.</summary>
+    public static IVsBuildStatusCallback CreateCallback(string prefix, bool veto)
     {
-      return (IVsBuildStatusCallback)ComObject.Create(name, new Dictionary<string, Member> {
-        { "BuildBegin", a => { Tell("BuildBegin " + name); if (veto) a[0] = 0; return 0; } },
-        { "BuildEnd", a => { Tell(string.Format("BuildEnd {0}: {1}", name, a[0])); return 0; } } },
+      return (IVsBuildStatusCallback)ComObject.Create(prefix, new Dictionary<string, Member> {
+        { "BuildBegin", a => { Tell(prefix + "BuildBegin"); if (veto) a[0] = 0; return 0; } },
+        { "BuildEnd", a => { Tell(prefix + "BuildEnd: " + a[0]); return 0; } } },
         typeof(IVsBuildStatusCallback));
     }
 

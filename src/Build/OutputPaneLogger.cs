@@ -75,7 +75,10 @@ namespace BranoMex.Oxygene.VisualStudio.Build
     }
   }
 
-  /// <summary>A request to stop the running build, dropped when that build ends.</summary>
+  /// <summary>
+  /// A request to stop the running build: its first build event after the request ends it. The
+  /// request is dropped then, or when that build ends first.
+  /// </summary>
   public static class BuildCancellation
   {
     private static volatile bool fRequested;
@@ -87,8 +90,10 @@ namespace BranoMex.Oxygene.VisualStudio.Build
 
     internal static void EndIfRequested()
     {
-      if (fRequested)
-        throw new OperationCanceledException("The build was stopped.");
+      if (!fRequested)
+        return;
+      fRequested = false;
+      throw new OperationCanceledException("The build was stopped.");
     }
 
     internal static void Drop()
