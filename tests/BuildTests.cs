@@ -120,7 +120,7 @@ public class BuildTests
     Host.WaitFor(() => Pane.Contains("first target"));
     lBuildable.Stop(1);
     Assert.Contains("BuildEnd: 0", Shell.Told);
-    Assert.DoesNotContain("later target", Pane); System.Console.Error.WriteLine("PANE<<" + Pane + ">>" + string.Join("|", Shell.Told));
+    Assert.DoesNotContain("later target", Pane);
   }
 
   [Fact]
