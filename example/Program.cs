@@ -20,7 +20,7 @@ static class Program
       OxygeneProject lProject = new OxygeneProject(args[1]);
       IVsHierarchy lHierarchy = Shell.OpenProject(lProject.ProjectFileName, Guid.NewGuid(), (uint)__BuildSystemKinds.BSK_MSBUILD);
       IVsBuildableProjectCfg lBuildable;
-      new OxygeneConfiguration(lProject, lHierarchy, args.Length > 2 ? args[2] : null).get_BuildableProjectCfg(out lBuildable);
+      new OxygeneConfiguration(lProject, lHierarchy, args[0] == "build" || args[0] == "compile" ? args[2] : null).get_BuildableProjectCfg(out lBuildable);
       OxygeneForVisualStudio lCompiler = (OxygeneForVisualStudio)lBuildable;
       switch (args[0])
       {
@@ -78,7 +78,7 @@ static class Program
     while (!Shell.Told.Exists(l => l.StartsWith("BuildEnd")))
       Thread.Sleep(50);
     lock (lPane)
-      Console.Write(lPane);
+      Console.WriteLine(lPane.ToString().TrimEnd('\n'));
     Print("task:");
     Print("BuildEnd");
   }

@@ -25,10 +25,15 @@ public class BuildTests
     get { lock (fPane) return fPane.ToString(); }
   }
 
-  private void Build(OxygeneForVisualStudio buildable, uint options)
+  private static void Advise(OxygeneForVisualStudio buildable)
   {
     uint lCookie;
     buildable.AdviseBuildStatusCallback(Shell.CreateCallback("", false), out lCookie);
+  }
+
+  private void Build(OxygeneForVisualStudio buildable, uint options)
+  {
+    Advise(buildable);
     buildable.StartBuild(Shell.CreatePane(fPane), options);
     Host.WaitFor(() => Shell.Told.Exists(l => l.StartsWith("BuildEnd")));
   }
@@ -84,8 +89,7 @@ public class BuildTests
     int[] lSupported = { 1 }, lReady = { 1 };
     lBuildable.QueryStartClean(0, lSupported, lReady);
     Assert.Equal(new[] { 0, 0 }, new[] { lSupported[0], lReady[0] });
-    uint lCookie;
-    lBuildable.AdviseBuildStatusCallback(Shell.CreateCallback("", false), out lCookie);
+    Advise(lBuildable);
     lBuildable.StartClean(Shell.CreatePane(fPane), 0);
     Assert.Equal(new[] { "BuildBegin", "BuildEnd: 1" }, Shell.Told);
   }
@@ -100,8 +104,7 @@ public class BuildTests
     File.WriteAllText(Path.Combine(lFolder, "a.pas"), "unit A;");
     File.WriteAllText(Path.Combine(lFolder, "bin", "Debug", "T.dll"), "");
     File.SetLastWriteTimeUtc(Path.Combine(lFolder, "bin", "Debug", "T.dll"), DateTime.UtcNow.AddMinutes(1));
-    uint lCookie;
-    lBuildable.AdviseBuildStatusCallback(Shell.CreateCallback("", false), out lCookie);
+    Advise(lBuildable);
     lBuildable.StartUpToDateCheck(Shell.CreatePane(fPane), 0);
     File.SetLastWriteTimeUtc(Path.Combine(lFolder, "a.pas"), DateTime.UtcNow.AddMinutes(2));
     lBuildable.StartUpToDateCheck(Shell.CreatePane(fPane), 0);
@@ -114,8 +117,7 @@ public class BuildTests
     OxygeneForVisualStudio lBuildable = Host.Buildable(Host.Load("<Target Name=\"Build\" DependsOnTargets=\"First;Later\" />" +
       "<Target Name=\"First\"><Message Text=\"first target\" Importance=\"high\" /><Exec Command=\"sleep 2\" /></Target>" +
       "<Target Name=\"Later\"><Message Text=\"later target\" Importance=\"high\" /></Target>"));
-    uint lCookie;
-    lBuildable.AdviseBuildStatusCallback(Shell.CreateCallback("", false), out lCookie);
+    Advise(lBuildable);
     lBuildable.StartBuild(Shell.CreatePane(fPane), 0);
     Host.WaitFor(() => Pane.Contains("first target"));
     lBuildable.Stop(1);

@@ -113,20 +113,21 @@ namespace TextBufferInterop
     {
       List<string> lLines = CodeModel.Lines;
       int lUnitEnd = lLines.FindLastIndex(l => l.Trim().Equals("end.", StringComparison.OrdinalIgnoreCase));
+      int lClass = CodeModel.ClassLine(fContext.ClassName);
+      int lClassEnd = lLines.FindIndex(lClass, l => l.Trim().Equals("end;", StringComparison.OrdinalIgnoreCase));
+      string lSection = visibility.ToString().Substring(3).ToLowerInvariant();
+      int lSectionAt = lLines.FindIndex(lClass, lClassEnd - lClass, l => l.Trim().Equals(lSection, StringComparison.OrdinalIgnoreCase));
+      string lIndent = lLines[lClass].Substring(0, lLines[lClass].Length - lLines[lClass].TrimStart().Length);
+      // Everything is found before the first change, so a class or unit end that is missing changes nothing.
       lLines.InsertRange(lUnitEnd, (implementation + "\r\n").Split(new string[] { "\r\n" }, StringSplitOptions.None));
       if (!addDefinition)
         return;
-      int lClass = CodeModel.ClassLine(fContext.ClassName);
-      int lClassEnd = lLines.FindIndex(lClass, l => l.Trim().Equals("end;", StringComparison.OrdinalIgnoreCase));
-      string lIndent = lLines[lClass].Substring(0, lLines[lClass].Length - lLines[lClass].TrimStart().Length);
-      string lSection = visibility.ToString().Substring(3).ToLowerInvariant();
-      int lAt = lLines.FindIndex(lClass, lClassEnd - lClass, l => l.Trim().Equals(lSection, StringComparison.OrdinalIgnoreCase)) + 1;
-      if (lAt == 0)
+      if (lSectionAt < 0)
       {
         lLines.Insert(lClassEnd, lIndent + lSection);
-        lAt = lClassEnd + 1;
+        lSectionAt = lClassEnd;
       }
-      lLines.Insert(lAt, lIndent + new string(' ', EditorDefaults.DefaultOffset) + definition);
+      lLines.Insert(lSectionAt + 1, lIndent + new string(' ', EditorDefaults.DefaultOffset) + definition);
     }
 
     /// <summary>Writes the text back to the file, unless the edit is cancelled.</summary>

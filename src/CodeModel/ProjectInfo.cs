@@ -46,11 +46,14 @@ namespace ProjectModelInterop
 
     public bool MethodExists(string className, string objectTypeName, string eventName, string handlerName, out ProjectFile file)
     {
-      file = null;
       foreach (Method lMethod in Methods(className))
-        if (file == null && string.Equals(lMethod.Name, handlerName, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(lMethod.Name, handlerName, StringComparison.OrdinalIgnoreCase))
+        {
           file = lMethod.Body;
-      return file != null;
+          return true;
+        }
+      file = null;
+      return false;
     }
 
     /// <summary>The names of the class's methods whose parameter types are those of the event's delegate.</summary>
@@ -131,9 +134,11 @@ namespace ProjectModelInterop
       Type lType = Type.GetType(typeName);
       foreach (MSBuildEngine.BuildItem lReference in fProject.Evaluate().GetEvaluatedItemsByName("Reference"))
       {
+        if (lType != null)
+          break;
         string lHintPath = lReference.GetEvaluatedMetadata("HintPath");
         Assembly lAssembly = lHintPath != "" ? Assembly.LoadFrom(fProject.FullPath(lHintPath)) : Assembly.LoadWithPartialName(lReference.FinalItemSpec);
-        if (lType == null && lAssembly != null)
+        if (lAssembly != null)
           lType = lAssembly.GetType(typeName);
       }
       return lType;
