@@ -83,26 +83,25 @@ static class Program
     Print("BuildEnd");
   }
 
-  static void Handler(IVsHierarchy hierarchy, string codeBehind, string className, string objectType, string eventName, string member)
+  static void Handler(IVsHierarchy hierarchy, string file, string className, string objectType, string eventName, string member)
   {
     CodeBehindEventBinding lBinding = new CodeBehindEventBinding();
     lBinding.Initialize(null, hierarchy);
     string lHandler;
     bool lExists;
     string[] lCompatible;
-    lBinding.CreateUniqueEventHandlerName(codeBehind, member, codeBehind, className, member, eventName, out lHandler);
-    Console.WriteLine("CreateUniqueEventHandlerName: " + lHandler);
-    lBinding.IsExistingEventHandler(codeBehind, member, codeBehind, className, objectType, eventName, lHandler, out lExists);
-    Console.WriteLine("IsExistingEventHandler: " + lExists);
+    lBinding.CreateUniqueEventHandlerName(file, member, file, className, member, eventName, out lHandler);
+    lBinding.IsExistingEventHandler(file, member, file, className, objectType, eventName, lHandler, out lExists);
+    Console.WriteLine("CreateUniqueEventHandlerName: {0}\nIsExistingEventHandler: {1}", lHandler, lExists);
     if (!lExists)
     {
-      lBinding.CreateEventHandler(codeBehind, member, codeBehind, className, objectType, eventName, lHandler);
-      lBinding.IsExistingEventHandler(codeBehind, member, codeBehind, className, objectType, eventName, lHandler, out lExists);
+      lBinding.CreateEventHandler(file, member, file, className, objectType, eventName, lHandler);
+      lBinding.IsExistingEventHandler(file, member, file, className, objectType, eventName, lHandler, out lExists);
       Console.WriteLine("CreateEventHandler, then IsExistingEventHandler: " + lExists);
     }
-    lBinding.GetCompatibleEventHandlers(codeBehind, member, codeBehind, className, objectType, eventName, out lCompatible);
+    lBinding.GetCompatibleEventHandlers(file, member, file, className, objectType, eventName, out lCompatible);
     Console.WriteLine("GetCompatibleEventHandlers: " + string.Join(", ", lCompatible));
-    lBinding.ShowEventHandler(codeBehind, member, codeBehind, className, objectType, eventName, lHandler);
+    lBinding.ShowEventHandler(file, member, file, className, objectType, eventName, lHandler);
     Print("navigate:");
     lBinding.Close();
   }
