@@ -75,10 +75,13 @@ static class Program
         break;
       default: buildable.StartBuild(lOutput, how == "rebuild" ? 1u : 0u); break;
     }
-    while (!Shell.Told.Exists(l => l.StartsWith("BuildEnd")))
+    while (!Shell.WasTold(l => l.StartsWith("BuildEnd")))
       Thread.Sleep(50);
+    string lText;
     lock (lPane)
-      Console.WriteLine(lPane.ToString().TrimEnd('\n'));
+      lText = lPane.ToString().TrimEnd('\n');
+    if (lText != "")
+      Console.WriteLine(lText);
     Print("task:");
     Print("BuildEnd");
   }

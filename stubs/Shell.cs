@@ -25,10 +25,10 @@ namespace Stubs
         Told.Add(what);
     }
 
-    public static bool WasTold(string what)
+    public static bool WasTold(Predicate<string> match)
     {
       lock (Told)
-        return Told.Contains(what);
+        return Told.Exists(match);
     }
 
     /// <summary>

@@ -35,7 +35,7 @@ public class BuildTests
   {
     Advise(buildable);
     buildable.StartBuild(Shell.CreatePane(fPane), options);
-    Host.WaitFor(() => Shell.Told.Exists(l => l.StartsWith("BuildEnd")));
+    Host.WaitFor(() => Shell.WasTold(l => l.StartsWith("BuildEnd")));
   }
 
   [Fact]
