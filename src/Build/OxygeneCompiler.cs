@@ -22,7 +22,7 @@ namespace BranoMex.Oxygene.VisualStudio.Build
       DateTime lBuilt = File.GetLastWriteTimeUtc(lOutput);
       if (File.GetLastWriteTimeUtc(project.ProjectFileName) > lBuilt)
         return false;
-      foreach (string lFile in lProject.ItemFiles("Compile"))
+      foreach (string lFile in lProject.ItemFiles(lEvaluated, "Compile"))
         if (File.GetLastWriteTimeUtc(lFile) > lBuilt)
           return false;
       return true;

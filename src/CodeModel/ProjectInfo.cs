@@ -89,7 +89,7 @@ namespace ProjectModelInterop
     private IEnumerable<Method> Methods(string className)
     {
       string lClassName = className.Substring(className.LastIndexOf('.') + 1);
-      foreach (string lFile in fProject.ItemFiles("Compile"))
+      foreach (string lFile in fProject.ItemFiles(fProject.Evaluate(), "Compile"))
       {
         string[] lLines = File.ReadAllLines(lFile);
         for (int i = 0; i < lLines.Length; i++)

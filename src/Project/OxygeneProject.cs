@@ -86,11 +86,11 @@ namespace BranoMex.Oxygene.Project
       return lProject;
     }
 
-    /// <summary>The full paths of the evaluated items of that name, such as the Compile files.</summary>
-    internal List<string> ItemFiles(string itemName)
+    /// <summary>The full paths of the items of that name in the evaluated project, such as the Compile files.</summary>
+    internal List<string> ItemFiles(MSBuildEngine.Project evaluated, string itemName)
     {
       List<string> lFiles = new List<string>();
-      foreach (MSBuildEngine.BuildItem lItem in Evaluate().GetEvaluatedItemsByName(itemName))
+      foreach (MSBuildEngine.BuildItem lItem in evaluated.GetEvaluatedItemsByName(itemName))
         lFiles.Add(FullPath(lItem.FinalItemSpec));
       return lFiles;
     }
