@@ -147,14 +147,18 @@ public class BuildTests
   [Fact]
   public void ProjectReferenceXml_SkipsProjectsTheSolutionBuildsWithMSBuild()
   {
+    string lFolder = Host.NewFolder();
+    File.WriteAllText(Path.Combine(lFolder, "Lib3.oxygene"), "<Project><PropertyGroup><ProjectGuid>{33333333-3333-3333-3333-333333333333}</ProjectGuid></PropertyGroup></Project>");
     OxygeneConfiguration lConfiguration = Host.Load("<ItemGroup>" +
       "<ProjectReference Include=\"..\\Lib1\\Lib1.oxygene\"><Project>{11111111-1111-1111-1111-111111111111}</Project></ProjectReference>" +
-      "<ProjectReference Include=\"..\\Lib2\\Lib2.oxygene\"><Project>{22222222-2222-2222-2222-222222222222}</Project></ProjectReference></ItemGroup>");
+      "<ProjectReference Include=\"..\\Lib2\\Lib2.oxygene\"><Project>{22222222-2222-2222-2222-222222222222}</Project></ProjectReference>" +
+      "<ProjectReference Include=\"Lib3.oxygene\" /></ItemGroup>", lFolder);
     Shell.OpenProject("Lib1.oxygene", new Guid("11111111-1111-1111-1111-111111111111"), 1);
     IOxygeneProject lProject;
     lConfiguration.GetProject(out lProject);
     string lPath = Path.Combine("..", "Lib2", "Lib2.oxygene");
-    Assert.Equal("<tag><ProjectRef Project=\"{22222222-2222-2222-2222-222222222222}\">" + lPath + "</ProjectRef></tag>", BuildHelper.GetProjectReferenceXml(lProject));
+    Assert.Equal("<tag><ProjectRef Project=\"{22222222-2222-2222-2222-222222222222}\">" + lPath + "</ProjectRef>" +
+      "<ProjectRef Project=\"{33333333-3333-3333-3333-333333333333}\">Lib3.oxygene</ProjectRef></tag>", BuildHelper.GetProjectReferenceXml(lProject));
   }
 
   [Fact]

@@ -81,11 +81,13 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
                             // A missing default value throws here, and so does a value that is not
                             // a GUID.
                             Guid clsid = new Guid(hostObjectKey.GetValue("").ToString());
+                            hostObjectKey.Close();
                             IVsMSBuildHostObject hostObject = (IVsMSBuildHostObject)FileUtils.GetLocalInstance(clsid);
                             hostObject.Init(m_ProjObj, serviceProvider);
                             mHostObjects.Add(name, hostObject);
                         }
                     }
+                    hostObjectsKey.Close();
                 }
             }
         }

@@ -44,8 +44,10 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             // others stay valid.
             for (int i = 0; i < mStatusItems.Count; i++)
             {
-                if (mStatusItems[i] != null)
-                    ((IVsBuildStatusCallback)mStatusItems[i]).BuildEnd((int)(fSuccess ? 1 : 0));
+                // Read once: the UI thread may unadvise this slot while the worker thread is here.
+                IVsBuildStatusCallback callback = (IVsBuildStatusCallback)mStatusItems[i];
+                if (callback != null)
+                    callback.BuildEnd((int)(fSuccess ? 1 : 0));
             }
         }
 

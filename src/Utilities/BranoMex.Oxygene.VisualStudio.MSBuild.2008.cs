@@ -134,14 +134,14 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
         finally
         {
           // This runs even if AddMethod throws, so editing is always finished and the editor
-          // notified. Any exception then reaches the outer catch, and the method returns 0 either
-          // way.
+          // notified. Any exception then reaches the outer catch, which reports the failure.
           lBuffer.FinishEditing(false);
           lBuffer.Editor.NotifyEditorContextChanged();
         }
       }
       catch (Exception)
       {
+        return VSConstants.E_FAIL;
       }
       return 0;
     }
@@ -199,10 +199,10 @@ public class BuildHelper
           }
         }
         // A reference is skipped only when its project is loaded in the solution and reports the
-        // MSBuild build system kind. Every other project reference is written with its GUID and a
-        // path relative to this project.
+        // MSBuild build system kind. Every other project reference is written with the GUID found
+        // above and a path relative to this project.
         if (!lSkip)
-          lDependentsBuilder.AppendFormat("<ProjectRef Project=\"{0}\">{1}</ProjectRef>", lProjectReference.ProjectGUID, FileUtils.MakeRelativeFileName(project.ProjectPath(), lProjectReference.ProjectFileName));
+          lDependentsBuilder.AppendFormat("<ProjectRef Project=\"{0}\">{1}</ProjectRef>", String.IsNullOrEmpty(lProjectReference.ProjectGUID) ? lProjectReference.ProjectFullGUID : lProjectReference.ProjectGUID, FileUtils.MakeRelativeFileName(project.ProjectPath(), lProjectReference.ProjectFileName));
       }
     }
     lDependentsBuilder.Append("</tag>");
@@ -224,6 +224,7 @@ public class BuildHelper
       RegistryKey lSettings = FileUtils.UserRegistryRoot.OpenSubKey("General");
       // When the registry value is missing, the output pane logger uses Detailed.
       int lMSBuildLoggerVerbosity = Convert.ToInt32(lSettings.GetValue("MSBuildLoggerVerbosity", (int)LoggerVerbosity.Detailed));
+      lSettings.Close();
       lVSLogger.Verbosity = (LoggerVerbosity)lMSBuildLoggerVerbosity;
       lEngine.RegisterLogger(lVSLogger);
     }

@@ -11,17 +11,18 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
   public static class FileUtils
   {
     private const string RegistryRoot = @"Software\Microsoft\VisualStudio\9.0";
+    private static RegistryKey fApplicationRegistryRoot, fUserRegistryRoot;
 
-    /// <summary>The Visual Studio 2008 hive of the machine.</summary>
+    /// <summary>The Visual Studio 2008 hive of the machine, opened once and kept open.</summary>
     public static RegistryKey ApplicationRegistryRoot
     {
-      get { return Registry.LocalMachine.OpenSubKey(RegistryRoot); }
+      get { return fApplicationRegistryRoot ?? (fApplicationRegistryRoot = Registry.LocalMachine.OpenSubKey(RegistryRoot)); }
     }
 
-    /// <summary>The Visual Studio 2008 hive of the user.</summary>
+    /// <summary>The Visual Studio 2008 hive of the user, opened once and kept open.</summary>
     public static RegistryKey UserRegistryRoot
     {
-      get { return Registry.CurrentUser.OpenSubKey(RegistryRoot); }
+      get { return fUserRegistryRoot ?? (fUserRegistryRoot = Registry.CurrentUser.OpenSubKey(RegistryRoot)); }
     }
 
     /// <summary>Creates, in this process, the loaded class whose Guid attribute is clsid.</summary>
