@@ -18,7 +18,7 @@ static class Program
     {
       Shell.Start(AppDomain.CurrentDomain.BaseDirectory, 2);
       OxygeneProject lProject = new OxygeneProject(args[1]);
-      IVsHierarchy lHierarchy = Shell.OpenProject(lProject.ProjectFileName, Guid.NewGuid(), (uint)__BuildSystemKinds.BSK_MSBUILD);
+      IVsHierarchy lHierarchy = Shell.OpenProject(lProject.ProjectFileName, Guid.NewGuid(), (uint)_BuildSystemKindFlags.BSK_MSBUILD);
       IVsBuildableProjectCfg lBuildable;
       new OxygeneConfiguration(lProject, lHierarchy, args[0] == "build" || args[0] == "compile" ? args[2] : null).get_BuildableProjectCfg(out lBuildable);
       OxygeneForVisualStudio lCompiler = (OxygeneForVisualStudio)lBuildable;

@@ -194,7 +194,7 @@ public class BuildHelper
           {
             uint lKind;
             if (ErrorHandler.Succeeded(lBuildSystem.GetBuildSystemKind(out lKind)))
-              if (lKind == (uint)__BuildSystemKinds.BSK_MSBUILD)
+              if (lKind == (uint)_BuildSystemKindFlags.BSK_MSBUILD)
                 lSkip = true;
           }
         }
