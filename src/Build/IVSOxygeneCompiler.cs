@@ -21,9 +21,9 @@ namespace BranoMex.Oxygene.VisualStudio.Build
   /// <summary>What a build asks of its host around the compile: attach host objects to tasks, then begin and end them.</summary>
   public interface BuildOptions
   {
-    void CreateSourceControlProvider(MSBuildEngine.Project project);
-    void CreateOxygeneProperties();
-    void Cleanup();
+    void PrepareProject(MSBuildEngine.Project project);
+    void BeginBuild();
+    void EndBuild();
   }
 
   internal static class NativeMethods

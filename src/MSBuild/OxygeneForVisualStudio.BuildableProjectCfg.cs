@@ -24,16 +24,16 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
         private static readonly Guid GUID_COMPILER_PROVIDER = new Guid("{C26ABCE2-54B5-441b-8982-B7C9ACF303AE}");
 
         private IVsOutputWindowPane mPane;
-        private string mOutputFormat;
-        private bool mBuild;
-        private IOxygeneProject mOutputPaneCfg;
+        private string mReferenceXml;
+        private bool mRebuild;
+        private IOxygeneProject mProject;
         private string mConfiguration;
-        private OxygeneConfiguration mOutputConfig;
-        private IVsHierarchy m_ProjObj;
+        private OxygeneConfiguration mProjectCfg;
+        private IVsHierarchy mHierarchy;
         private bool mInProgress = false;
         private BranoMex.Oxygene.VisualStudio.Build.BuildEvent[] mBuildEvents = null;
         /// <summary>
-        /// Keyed by the registry subkey name, in the form "Target;Task" that SetTargets splits.
+        /// Keyed by the registry subkey name, in the form "Target;Task" that AttachHostObjects splits.
         /// </summary>
         private Dictionary<string, IVsMSBuildHostObject> mHostObjects = new Dictionary<string, IVsMSBuildHostObject>();
         /// <summary>
@@ -46,18 +46,18 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
 
         public void Initialize(OxygeneConfiguration configuration, IOxygeneProject project, IVsHierarchy hierarchy)
         {
-            mOutputConfig = configuration;
-            mConfiguration = mOutputConfig.ActiveConfigurationName;
-            mOutputPaneCfg = project;
-            m_ProjObj = hierarchy;
+            mProjectCfg = configuration;
+            mConfiguration = mProjectCfg.ActiveConfigurationName;
+            mProject = project;
+            mHierarchy = hierarchy;
         }
 
         public void Release()
         {
             base.Shutdown();
 
-            mOutputPaneCfg = null;
-            mOutputConfig = null;
+            mProject = null;
+            mProjectCfg = null;
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
                             Guid clsid = new Guid(hostObjectKey.GetValue("").ToString());
                             hostObjectKey.Close();
                             IVsMSBuildHostObject hostObject = (IVsMSBuildHostObject)FileUtils.GetLocalInstance(clsid);
-                            hostObject.Init(m_ProjObj, serviceProvider);
+                            hostObject.Init(mHierarchy, serviceProvider);
                             mHostObjects.Add(name, hostObject);
                         }
                     }
@@ -117,11 +117,11 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
 
         public void CompileProject(string fileName, string referenceXml)
         {
-            string XML = mOutputPaneCfg.SaveToXML();
-            BranoMex.Oxygene.VisualStudio.Build.BuildEvent[] fEvents;
+            string XML = mProject.SaveToXML();
+            BranoMex.Oxygene.VisualStudio.Build.BuildEvent[] events;
             // Builds with no output pane and passes this object as the host provider; the result
             // and events are dropped.
-            BuildHelper.BuildProject(mOutputPaneCfg.ProjectFileName, XML, mConfiguration, false, referenceXml, null, "", out fEvents, this);
+            BuildHelper.BuildProject(mProject.ProjectFileName, XML, mConfiguration, false, referenceXml, null, "", out events, this);
         }
 
         public bool IsDebugLaunchDisabled(string filePath)
@@ -180,7 +180,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
 
         public int get_ProjectCfg(out IVsProjectCfg ppIVsProjectCfg)
         {
-            ppIVsProjectCfg = mOutputConfig;
+            ppIVsProjectCfg = mProjectCfg;
             return (int)NativeMethods.S_OK;
         }
 
@@ -226,7 +226,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             if (DoBuildBegin())
             {
                 // Bit 0 of options marks a rebuild; the flag is handed on to BuildProject.
-                mBuild = (options & 0x00000001) != 0;	// Check for rebuild;
+                mRebuild = (options & 0x00000001) != 0;	// Check for rebuild;
                 DoCompile(pIVsOutputWindowPane);
             }
             return (int)NativeMethods.S_OK;

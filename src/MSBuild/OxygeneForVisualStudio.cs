@@ -55,9 +55,9 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
         {
             // The project and reference XML are captured here, on the calling thread, so the
             // worker thread only reads these fields.
-            mOutputConfig.GetProject(out mOutputPaneCfg);
-            mOutputFormat = BuildHelper.GetProjectReferenceXml(mOutputPaneCfg);
-            mOutputPaneCfg.SetActiveConfiguration(mConfiguration);
+            mProjectCfg.GetProject(out mProject);
+            mReferenceXml = BuildHelper.GetProjectReferenceXml(mProject);
+            mProject.SetActiveConfiguration(mConfiguration);
             mPane = pane;
 
             Thread t = new Thread(new ThreadStart(RunBuild));
@@ -81,10 +81,10 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
 
             try
             {
-                mOutputPaneCfg.SetActiveConfiguration(mConfiguration);
-                string XML = mOutputPaneCfg.SaveToXML();
+                mProject.SetActiveConfiguration(mConfiguration);
+                string XML = mProject.SaveToXML();
                 BranoMex.Oxygene.VisualStudio.Build.BuildEvent[] events;
-                Success = BuildHelper.BuildProject(mOutputPaneCfg.ProjectFileName, XML, mConfiguration, mBuild, mOutputFormat, mPane, "", out events, null);
+                Success = BuildHelper.BuildProject(mProject.ProjectFileName, XML, mConfiguration, mRebuild, mReferenceXml, mPane, "", out events, null);
 
                 Results(events);
             }
@@ -101,20 +101,20 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             }
         }
 
-        private void Results(BranoMex.Oxygene.VisualStudio.Build.BuildEvent[] fEvents)
+        private void Results(BranoMex.Oxygene.VisualStudio.Build.BuildEvent[] events)
         {
             // Each compiler event becomes one task-list entry, and the list is refreshed once
             // after all of them are added.
             TaskProviderItems();
-            int nCount = fEvents.Length - 1;
+            int nCount = events.Length - 1;
             for (int i = 0; i <= nCount; i++)
             {
-                BranoMex.Oxygene.VisualStudio.Build.BuildEvent be = (BranoMex.Oxygene.VisualStudio.Build.BuildEvent)fEvents[i];
-                string Desciption = string.Format("({0}) {1}", be.Error, be.Message);
+                BranoMex.Oxygene.VisualStudio.Build.BuildEvent be = (BranoMex.Oxygene.VisualStudio.Build.BuildEvent)events[i];
+                string description = string.Format("({0}) {1}", be.Error, be.Message);
                 // Compiler lines are zero-based, so one is added for display; for example, Line 9
                 // shows as "(10,...)".
                 string logString = string.Format("{0}({1},{2}) : {3} : {4}\r\n",
-                    be.File, be.Line + 1, be.Column, be is BranoMex.Oxygene.VisualStudio.Build.BuildErrorEvent ? "Error" : "Warning", Desciption);
+                    be.File, be.Line + 1, be.Column, be is BranoMex.Oxygene.VisualStudio.Build.BuildErrorEvent ? "Error" : "Warning", description);
                 // Errors get high priority, warnings normal, and any other event type low.
                 VSTASKPRIORITY createTaskPriority = (be is BuildErrorEvent) ? VSTASKPRIORITY.TP_HIGH : (be is BuildWarningEvent) ? VSTASKPRIORITY.TP_NORMAL : VSTASKPRIORITY.TP_LOW;
                 string taskFilename = be.File;
@@ -123,9 +123,9 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
 
                 uint lineNum = (uint)be.Line;
                 MyTask task = new MyTask(this, MARKERTYPE.MARKER_BOOKMARK, true,
-                        createTaskPriority, be.Line, be.Column, be.EndLine, be.EndColumn, Desciption, false, be.File, null,
-                        VSTASKCATEGORY.CAT_BUILDCOMPILE, 1, "oxygene.compiler.error", mOutputPaneCfg.ProjectFileName, false);
-                task.solution = m_ProjObj;
+                        createTaskPriority, be.Line, be.Column, be.EndLine, be.EndColumn, description, false, be.File, null,
+                        VSTASKCATEGORY.CAT_BUILDCOMPILE, 1, "oxygene.compiler.error", mProject.ProjectFileName, false);
+                task.solution = mHierarchy;
                 this.AddTask(task);
             }
             RefreshTaskList();
@@ -137,9 +137,9 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
 
         private bool DoCheckUpToDate()
         {
-            string config = mOutputConfig.ActiveConfigurationName;
-            mOutputPaneCfg.SetActiveConfiguration(config);
-            return OxygeneCompiler.IsProjectUpToDate(mOutputPaneCfg);
+            string config = mProjectCfg.ActiveConfigurationName;
+            mProject.SetActiveConfiguration(config);
+            return OxygeneCompiler.IsProjectUpToDate(mProject);
         }
 
         protected override String GetProviderName()
@@ -155,7 +155,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
         /// <summary>
         /// Every registered host object is told a build is beginning, in dictionary order.
         /// </summary>
-        internal void GetBuildGlobboalPropertiesFromCore()
+        internal void BeginHostObjectBuilds()
         {
             foreach (IVsMSBuildHostObject obj in mHostObjects.Values)
             {
@@ -163,7 +163,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             }
         }
 
-        internal void ResetBuildGlobboalPropertiesFromCore()
+        internal void EndHostObjectBuilds()
         {
             foreach (IVsMSBuildHostObject obj in mHostObjects.Values)
             {
@@ -171,19 +171,19 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             }
         }
 
-        void BuildOptions.CreateSourceControlProvider(MSBuildEngine.Project project)
+        void BuildOptions.PrepareProject(MSBuildEngine.Project project)
         {
-            SetTargets(project);
+            AttachHostObjects(project);
         }
 
-        void BuildOptions.CreateOxygeneProperties()
+        void BuildOptions.BeginBuild()
         {
-            GetBuildGlobboalPropertiesFromCore();
+            BeginHostObjectBuilds();
         }
 
-        void BuildOptions.Cleanup()
+        void BuildOptions.EndBuild()
         {
-            ResetBuildGlobboalPropertiesFromCore();
+            EndHostObjectBuilds();
         }
 
         /// <summary>
@@ -191,14 +191,14 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
         /// task with the matching name inside the target of that name. Target names are compared
         /// case-insensitively, task names case-sensitively.
         /// </summary>
-        internal void SetTargets(MSBuildEngine.Project project)
+        internal void AttachHostObjects(MSBuildEngine.Project project)
         {
-            foreach (string mKey in mHostObjects.Keys)
+            foreach (string key in mHostObjects.Keys)
             {
                 // A key without ';' leaves targetData[1] out of range; that exception is caught
                 // below and ends the scan of this key's targets.
-                string[] targetData = mKey.Split(';');
-                IVsMSBuildHostObject obj = mHostObjects[mKey];
+                string[] targetData = key.Split(';');
+                IVsMSBuildHostObject obj = mHostObjects[key];
                 foreach (MSBuildEngine.Target target in project.Targets)
                 {
                     if (string.Compare(target.Name, targetData[0], true) == 0)

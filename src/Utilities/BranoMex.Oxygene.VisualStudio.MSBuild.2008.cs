@@ -249,13 +249,13 @@ public class BuildHelper
     lProject.GlobalProperties.SetProperty("BuildingInsideVisualStudio", "true");
     if (buildOptions != null)
     {
-      buildOptions.CreateSourceControlProvider(lProject);
-      buildOptions.CreateOxygeneProperties();
+      buildOptions.PrepareProject(lProject);
+      buildOptions.BeginBuild();
     }
     // An empty target selects "rebuild" or "build" depending on the rebuild flag.
     lResult = lEngine.BuildProject(lProject, target != "" ? target : (rebuild ? "rebuild" : "build"));
     if (buildOptions != null)
-      buildOptions.Cleanup();
+      buildOptions.EndBuild();
     if (lVSLogger != null)
       buildEvents = lVSLogger.Log;
     else
