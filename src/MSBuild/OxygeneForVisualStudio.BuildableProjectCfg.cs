@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.OLE.Interop;
 using System.Windows.Forms;
 using System.Threading;
@@ -31,7 +32,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
         private OxygeneConfiguration mProjectCfg;
         private IVsHierarchy mHierarchy;
         private bool mInProgress = false;
-        private BranoMex.Oxygene.VisualStudio.Build.BuildEvent[] mBuildEvents = null;
+        private BuildEvent[] mBuildEvents = null;
         /// <summary>
         /// Keyed by the registry subkey name, in the form "Target;Task" that AttachHostObjects splits.
         /// </summary>
@@ -118,7 +119,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
         public void CompileProject(string fileName, string referenceXml)
         {
             string XML = mProject.SaveToXML();
-            BranoMex.Oxygene.VisualStudio.Build.BuildEvent[] events;
+            BuildEvent[] events;
             // Builds with no output pane and passes this object as the host provider; the result
             // and events are dropped.
             BuildHelper.BuildProject(mProject.ProjectFileName, XML, mConfiguration, false, referenceXml, null, "", out events, this);
@@ -126,7 +127,6 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
 
         public bool IsDebugLaunchDisabled(string filePath)
         {
-            bool debuggable = false;
             MSBuildEngine.Engine engine = MSBuildEngine.Engine.GlobalEngine;
             // The framework directory comes from the location of mscorlib, and v3.5 is its sibling
             // directory; for example ...\Framework\v2.0.50727 becomes ...\Framework\v3.5.
@@ -143,7 +143,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             if (property != null)
                 if (property.Value.ToLowerInvariant() == "true")
                     return true;
-            return debuggable;
+            return false;
         }
 
         /// <summary>
@@ -226,7 +226,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             if (DoBuildBegin())
             {
                 // Bit 0 of options marks a rebuild; the flag is handed on to BuildProject.
-                mRebuild = (options & 0x00000001) != 0;	// Check for rebuild;
+                mRebuild = (options & VSConstants.VS_BUILDABLEPROJECTCFGOPTS_REBUILD) != 0;	// Check for rebuild;
                 DoCompile(pIVsOutputWindowPane);
             }
             return (int)NativeMethods.S_OK;
@@ -253,7 +253,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
 
         public int Stop(int fSync)
         {
-            StopBuild((fSync != 0) ? true : false);
+            StopBuild(fSync != 0);
             return (int)NativeMethods.S_OK;
         }
 

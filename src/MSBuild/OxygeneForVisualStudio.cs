@@ -25,7 +25,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
         /// </summary>
         private bool DoBuildBegin()
         {
-            int fContinue = (int)1;
+            int fContinue = 1;
             for (int i = 0; i < mStatusItems.Count; i++)
             {
                 if (mStatusItems[i] != null)
@@ -47,7 +47,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
                 // Read once: the UI thread may unadvise this slot while the worker thread is here.
                 IVsBuildStatusCallback callback = (IVsBuildStatusCallback)mStatusItems[i];
                 if (callback != null)
-                    callback.BuildEnd((int)(fSuccess ? 1 : 0));
+                    callback.BuildEnd(fSuccess ? 1 : 0);
             }
         }
 
@@ -83,7 +83,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             {
                 mProject.SetActiveConfiguration(mConfiguration);
                 string XML = mProject.SaveToXML();
-                BranoMex.Oxygene.VisualStudio.Build.BuildEvent[] events;
+                BuildEvent[] events;
                 Success = BuildHelper.BuildProject(mProject.ProjectFileName, XML, mConfiguration, mRebuild, mReferenceXml, mPane, "", out events, null);
 
                 Results(events);
@@ -101,7 +101,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             }
         }
 
-        private void Results(BranoMex.Oxygene.VisualStudio.Build.BuildEvent[] events)
+        private void Results(BuildEvent[] events)
         {
             // Each compiler event becomes one task-list entry, and the list is refreshed once
             // after all of them are added.
@@ -109,19 +109,14 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
             int nCount = events.Length - 1;
             for (int i = 0; i <= nCount; i++)
             {
-                BranoMex.Oxygene.VisualStudio.Build.BuildEvent be = (BranoMex.Oxygene.VisualStudio.Build.BuildEvent)events[i];
+                BuildEvent be = events[i];
                 string description = string.Format("({0}) {1}", be.Error, be.Message);
                 // Compiler lines are zero-based, so one is added for display; for example, Line 9
                 // shows as "(10,...)".
                 string logString = string.Format("{0}({1},{2}) : {3} : {4}\r\n",
-                    be.File, be.Line + 1, be.Column, be is BranoMex.Oxygene.VisualStudio.Build.BuildErrorEvent ? "Error" : "Warning", description);
+                    be.File, be.Line + 1, be.Column, be is BuildErrorEvent ? "Error" : "Warning", description);
                 // Errors get high priority, warnings normal, and any other event type low.
                 VSTASKPRIORITY createTaskPriority = (be is BuildErrorEvent) ? VSTASKPRIORITY.TP_HIGH : (be is BuildWarningEvent) ? VSTASKPRIORITY.TP_NORMAL : VSTASKPRIORITY.TP_LOW;
-                string taskFilename = be.File;
-                if (taskFilename == null)
-                    taskFilename = "";
-
-                uint lineNum = (uint)be.Line;
                 MyTask task = new MyTask(this, MARKERTYPE.MARKER_BOOKMARK, true,
                         createTaskPriority, be.Line, be.Column, be.EndLine, be.EndColumn, description, false, be.File, null,
                         VSTASKCATEGORY.CAT_BUILDCOMPILE, 1, "oxygene.compiler.error", mProject.ProjectFileName, false);
