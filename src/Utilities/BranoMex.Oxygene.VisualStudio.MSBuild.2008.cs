@@ -22,7 +22,7 @@ using Properties = BranoMex.Oxygene.MSBuild.Properties;
 
 namespace BranoMex.Oxygene.VisualStudio.Utilities
 {
-  [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto), ComVisible(true), Guid("2654B7D3-0086-4846-8545-B776C40D9C07")]
+  [ComVisible(true), Guid("2654B7D3-0086-4846-8545-B776C40D9C07")]
   public partial class CodeBehindEventBinding : IVsCodeBehindEventBinding
   {
     private Microsoft.VisualStudio.OLE.Interop.IServiceProvider fServiceProvider = null;
@@ -31,7 +31,6 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
     public int ShowEventHandler(string fileMoniker, string tagName, string codeBehindFile, string className, string objectTypeName, 
       string eventName, string handlerName)
     {
-      int result = 0;
       ProjectFile lFile;
       // Navigation happens only when the handler exists and the code-behind buffer is found. In
       // every case the method returns 0.
@@ -54,9 +53,8 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
           // selection.
           lService.NavigateToLineAndColumn(lLines, ref lGUID, lFile.Line, lFile.Column, lFile.Line, lFile.Column);
         }
-        result = 0;
       }
-      return result;
+      return 0;
     }
     public int RemoveStaticEventBinding(string fileMoniker, string tagName, string codeBehindFile, string className, string memberName, string eventName, string handlerName)
     {
@@ -96,8 +94,7 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
     public int GetCompatibleEventHandlers(string fileMoniker, string tagName, string codeBehindFile, string className, string objectTypeName, string eventName, out string[] compatibleEventHandlers)
     {
       compatibleEventHandlers = fProjectInfo.MethodsByDelegateName(className, objectTypeName, eventName);
-      int result = 0;
-      return result;
+      return 0;
     }
     public int CreateUniqueEventHandlerName(string fileMoniker, string tagName, string codeBehindFile, string className, string memberName, string eventName, out string handlerName)
     {
@@ -118,7 +115,7 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
           lClassName = lClassName.Substring(lLastDotPos+1);
         var lDelegateSignature = fProjectInfo.GetDelegateSignature(objectTypeName, eventName);
         BufferUtil lBuffer = new BufferUtil(new CodeBehindString(codeBehindFile, fHierarchy));
-        IOxygeneBeforeEditing lBeforeEdit = (IOxygeneBeforeEditing)lBuffer.CodeModel.CreateContext(lClassName);
+        IOxygeneBeforeEditing lBeforeEdit = lBuffer.CodeModel.CreateContext(lClassName);
         String lMethodSignature = fProjectInfo.GetSignatureText(lDelegateSignature);
         String lCodeDefText = String.Format("method {0}{1};", handlerName, lMethodSignature);
         // With class "Default", handler "Button1_Click" and signature "(sender: Object; e:
@@ -161,7 +158,6 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
   }
 }
 
-[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
 public class BuildHelper
 {
   public static string GetProjectReferenceXml(IOxygeneProject project)
@@ -266,7 +262,6 @@ public class BuildHelper
   }
 }
 
-[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
 public class BuildLogger : Logger
 {
   private string FormatError(string iType, string iFile, int iColumn, int iLine, string iCode, string iMessage)  {
@@ -376,7 +371,6 @@ public class BuildLogger : Logger
   }
 }
 
-[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
 internal class DictionaryEntryComparer : IComparer
 {
   public int Compare(object o1, object o2) {
@@ -385,7 +379,6 @@ internal class DictionaryEntryComparer : IComparer
   }
 }
 
-[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
 internal class TaskItemComparer : IComparer
 {
   public int Compare(object o1, object o2) {
