@@ -27,7 +27,7 @@ namespace BranoMex.Oxygene.VisualStudio.Build
     protected abstract Guid GetProviderGuid();
 
     /// <summary>Empties the provider's tasks, before a build's results are added.</summary>
-    protected void TaskProviderItems()
+    protected void ClearTasks()
     {
       lock (fTasks)
         fTasks.Clear();

@@ -105,7 +105,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
         {
             // Each compiler event becomes one task-list entry, and the list is refreshed once
             // after all of them are added.
-            TaskProviderItems();
+            ClearTasks();
             int nCount = events.Length - 1;
             for (int i = 0; i <= nCount; i++)
             {

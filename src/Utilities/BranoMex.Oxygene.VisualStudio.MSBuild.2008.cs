@@ -94,7 +94,8 @@ namespace BranoMex.Oxygene.VisualStudio.Utilities
     public int GetCompatibleEventHandlers(string fileMoniker, string tagName, string codeBehindFile, string className, string objectTypeName, string eventName, out string[] compatibleEventHandlers)
     {
       compatibleEventHandlers = fProjectInfo.MethodsByDelegateName(className, objectTypeName, eventName);
-      return 0;
+      int result = 0;
+      return result;
     }
     public int CreateUniqueEventHandlerName(string fileMoniker, string tagName, string codeBehindFile, string className, string memberName, string eventName, out string handlerName)
     {
