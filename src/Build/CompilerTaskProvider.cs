@@ -101,7 +101,7 @@ namespace BranoMex.Oxygene.VisualStudio.Build
     private readonly int fColumn;
     private readonly string fText;
     private readonly string fDocument;
-    public IVsHierarchy solution;
+    public IVsHierarchy hierarchy;
 
     public MyTask(CompilerTaskProvider provider, MARKERTYPE markerType, bool canDelete, VSTASKPRIORITY priority,
       int line, int column, int endLine, int endColumn, string text, bool readOnly, string document, string helpKeyword,

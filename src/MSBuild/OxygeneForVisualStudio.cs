@@ -120,7 +120,7 @@ namespace BranoMex.Oxygene.VisualStudio.MSBuild
                 MyTask task = new MyTask(this, MARKERTYPE.MARKER_BOOKMARK, true,
                         createTaskPriority, be.Line, be.Column, be.EndLine, be.EndColumn, description, false, be.File, null,
                         VSTASKCATEGORY.CAT_BUILDCOMPILE, 1, "oxygene.compiler.error", mProject.ProjectFileName, false);
-                task.solution = mHierarchy;
+                task.hierarchy = mHierarchy;
                 this.AddTask(task);
             }
             RefreshTaskList();
